@@ -23,7 +23,7 @@ public sealed class ZallerexClient:System.IDisposable
  /// The request key must be 1 to 100 characters of letters, digits or "_.:-". It is checked before
  /// anything is serialized or sent, and a null key fails the same check.
  /// </summary>
- public System.Threading.Tasks.Task<AcceptedMessage> SendAsync(MessageRequest request,string idempotencyKey,System.Threading.CancellationToken cancellationToken=default)=>Regex.IsMatch(idempotencyKey??"","^[A-Za-z0-9_.:-]{1,100}$")?Call<AcceptedMessage>(HttpMethod.Post,"messages",Content(request),idempotencyKey,cancellationToken):throw new System.ArgumentException("Provide a 1–100 character request key.",nameof(idempotencyKey));
+ public System.Threading.Tasks.Task<AcceptedMessage> SendAsync(MessageRequest request,string idempotencyKey,System.Threading.CancellationToken cancellationToken=default)=>Regex.IsMatch(idempotencyKey??"","^[A-Za-z0-9_.:-]{1,100}\\z")?Call<AcceptedMessage>(HttpMethod.Post,"messages",Content(request),idempotencyKey,cancellationToken):throw new System.ArgumentException("Provide a 1–100 character request key.",nameof(idempotencyKey));
  public System.Threading.Tasks.Task<ValidationResult> ValidateAsync(MessageRequest request,System.Threading.CancellationToken cancellationToken=default)=>Call<ValidationResult>(HttpMethod.Post,"messages/validate",Content(request),null,cancellationToken);
  public System.Threading.Tasks.Task<MessageInfo> GetMessageAsync(System.Guid id,System.Threading.CancellationToken cancellationToken=default)=>Call<MessageInfo>(HttpMethod.Get,"messages/"+id,null,null,cancellationToken);
  /// <summary>
