@@ -55,9 +55,10 @@ public sealed class ZallerexClient:System.IDisposable
  /// <summary>
  /// Error and message are taken from the JSON body when present. A body that is not JSON keeps
  /// "http_error" and the status text. The raw body and the first X-Request-Id travel with the
- /// exception.
+ /// exception. A body that is an array or plain value, or a field that is not a string, stops the
+ /// reading there and keeps what was read.
  /// </summary>
- static async System.Threading.Tasks.Task Ensure(HttpResponseMessage response,System.Threading.CancellationToken ct){if(response.IsSuccessStatusCode)return;var body=await response.Content.ReadAsStringAsync(ct);var code="http_error";var message="Zallerex returned HTTP "+(int)response.StatusCode;try{using var d=JsonDocument.Parse(body);if(d.RootElement.TryGetProperty("error",out var e))code=e.GetString()??code;if(d.RootElement.TryGetProperty("message",out var m))message=m.GetString()??message;}catch(JsonException){}throw new ZallerexApiException(response.StatusCode,code,message,response.Headers.TryGetValues("X-Request-Id",out var v)?System.Linq.Enumerable.FirstOrDefault(v):null,body);} 
+ static async System.Threading.Tasks.Task Ensure(HttpResponseMessage response,System.Threading.CancellationToken ct){if(response.IsSuccessStatusCode)return;var body=await response.Content.ReadAsStringAsync(ct);var code="http_error";var message="Zallerex returned HTTP "+(int)response.StatusCode;try{using var d=JsonDocument.Parse(body);if(d.RootElement.TryGetProperty("error",out var e))code=e.GetString()??code;if(d.RootElement.TryGetProperty("message",out var m))message=m.GetString()??message;}catch(System.Exception x)when(x is JsonException or System.InvalidOperationException){}throw new ZallerexApiException(response.StatusCode,code,message,response.Headers.TryGetValues("X-Request-Id",out var v)?System.Linq.Enumerable.FirstOrDefault(v):null,body);} 
  public void Dispose(){if(ownsHttp)http.Dispose();}
 }
 public sealed class ZallerexApiException(System.Net.HttpStatusCode statusCode,string errorCode,string message,string? requestId,string responseBody):System.Exception(message){public System.Net.HttpStatusCode StatusCode{get;}=statusCode;public string ErrorCode{get;}=errorCode;public string? RequestId{get;}=requestId;public string ResponseBody{get;}=responseBody;}
